@@ -415,15 +415,13 @@ namespace B2B.DesktopLogin
         {
             try
             {
-                var nic = NetworkInterface.GetAllNetworkInterfaces()
+                return NetworkInterface.GetAllNetworkInterfaces()
                     .Where(x =>
                         x.OperationalStatus == OperationalStatus.Up &&
                         x.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
                         x.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
                     .Select(x => x.GetPhysicalAddress()?.ToString())
                     .FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
-
-                return nic;
             }
             catch
             {
